@@ -10,6 +10,9 @@ using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using Microsoft.Win32;
 
+/// <summary>Told after each check: its place in the run, the number of checks, and its result.</summary>
+internal delegate void CheckProgress(int i, int n, Dictionary<string, object> c);
+
 internal static class Checks
 {
     // The checks, in the order they run.

@@ -580,7 +580,7 @@ internal static class Watch {
     Directory.CreateDirectory(Path.GetDirectoryName(f));
     File.WriteAllText(f, Json.Write(o));
   }
-  private static string Run(string exe, string args) {
+  internal static string Run(string exe, string args) {
     try {
       var psi = new ProcessStartInfo(Path.Combine(Environment.SystemDirectory, exe), args);
       psi.UseShellExecute = false; psi.CreateNoWindow = true;

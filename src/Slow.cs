@@ -1,0 +1,67 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Linq;
+using System.Threading;
+
+/// <summary>What slows the PC now: the person's running apps that use the most memory.</summary>
+internal static class Slow
+{
+    /// <summary>
+    /// The heaviest apps first, each with the share of the processor it used over about a
+    /// second. An app is all the processes of one name; that name is the key Close takes.
+    /// </summary>
+    public static Dictionary<string, object> Look()
+    {
+        var me = Process.GetCurrentProcess();
+        var mine = new List<Process>();
+        foreach (var p in Process.GetProcesses())
+        {
+            try
+            {
+                // Another account's processes and the system's can't be read: they are not the person's apps.
+                if (p.Id == me.Id || p.SessionId != me.SessionId || p.MainModule == null) continue;
+                mine.Add(p);
+            }
+            catch { }
+        }
+        var before = new Dictionary<int, TimeSpan>();
+        foreach (var p in mine) try { before[p.Id] = p.TotalProcessorTime; } catch { }
+        var clock = Stopwatch.StartNew();
+        Thread.Sleep(1000);
+        double spent = clock.Elapsed.TotalMilliseconds * Environment.ProcessorCount;
+
+        var apps = new List<Dictionary<string, object>>();
+        foreach (var g in mine.Where(p => before.ContainsKey(p.Id)).GroupBy(p => p.ProcessName))
+        {
+            long bytes = 0;
+            double cpu = 0;
+            string name = null;
+            foreach (var p in g)
+            {
+                try
+                {
+                    p.Refresh();
+                    bytes += p.WorkingSet64;
+                    cpu += (p.TotalProcessorTime - before[p.Id]).TotalMilliseconds;
+                    if (name == null) name = p.MainModule.FileVersionInfo.FileDescription;
+                }
+                catch { }
+            }
+            apps.Add(new Dictionary<string, object> {
+                { "key", g.Key },
+                { "name", string.IsNullOrWhiteSpace(name) ? g.Key : name.Trim() },
+                { "mb", bytes / (1024 * 1024) },
+                { "cpu", Math.Round(100 * cpu / spent) } });
+        }
+        return new Dictionary<string, object> { { "apps", apps.OrderByDescending(a => (long)a["mb"]).Take(10).ToList() } };
+    }
+
+    /// <summary>Closes every process of that app, but never this program.</summary>
+    public static void Close(string key)
+    {
+        int me = Process.GetCurrentProcess().Id;
+        foreach (var p in Process.GetProcessesByName(key))
+            if (p.Id != me) Opener.End(p);
+    }
+}
