@@ -14,37 +14,36 @@ internal static class Slow
     public static Dictionary<string, object> Look()
     {
         var me = Process.GetCurrentProcess();
-        var mine = new List<Process>();
+        // Each process with its name and the processor time it had used before the second.
+        var mine = new List<Tuple<Process, string, TimeSpan>>();
         foreach (var p in Process.GetProcesses())
         {
             try
             {
                 // Another account's processes and the system's can't be read: they are not the person's apps.
                 if (p.Id == me.Id || p.SessionId != me.SessionId || p.MainModule == null) continue;
-                mine.Add(p);
+                mine.Add(Tuple.Create(p, p.ProcessName, p.TotalProcessorTime));
             }
             catch { }
         }
-        var before = new Dictionary<int, TimeSpan>();
-        foreach (var p in mine) try { before[p.Id] = p.TotalProcessorTime; } catch { }
         var clock = Stopwatch.StartNew();
         Thread.Sleep(1000);
         double spent = clock.Elapsed.TotalMilliseconds * Environment.ProcessorCount;
 
         var apps = new List<Dictionary<string, object>>();
-        foreach (var g in mine.Where(p => before.ContainsKey(p.Id)).GroupBy(p => p.ProcessName))
+        foreach (var g in mine.GroupBy(x => x.Item2))
         {
             long bytes = 0;
             double cpu = 0;
             string name = null;
-            foreach (var p in g)
+            foreach (var x in g)
             {
                 try
                 {
-                    p.Refresh();
-                    bytes += p.WorkingSet64;
-                    cpu += (p.TotalProcessorTime - before[p.Id]).TotalMilliseconds;
-                    if (name == null) name = p.MainModule.FileVersionInfo.FileDescription;
+                    x.Item1.Refresh();
+                    bytes += x.Item1.WorkingSet64;
+                    cpu += (x.Item1.TotalProcessorTime - x.Item3).TotalMilliseconds;
+                    if (name == null) name = x.Item1.MainModule.FileVersionInfo.FileDescription;
                 }
                 catch { }
             }

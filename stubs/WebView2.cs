@@ -158,7 +158,7 @@ namespace Microsoft.Web.WebView2.Core
             Rectangle b = owner.FindForm().Bounds;
             string data = (env.UserDataFolder ?? Path.Combine(Path.GetTempPath(), "webview2")).Replace('\\', Path.DirectorySeparatorChar);
             browser = Process.Start(new ProcessStartInfo(CoreWebView2Environment.Browser,
-                "--app=\"" + local + "\" --no-sandbox --user-data-dir=\"" + data + "\" --no-first-run --disable-background-networking"
+                "--app=\"" + local + "\" --no-sandbox --test-type --user-data-dir=\"" + data + "\" --no-first-run --disable-background-networking"
                 + " --disable-component-update --disable-sync --window-position=" + b.X + "," + b.Y + " --window-size=" + b.Width + "," + b.Height)
                 { UseShellExecute = false });
             browser.EnableRaisingEvents = true;
