@@ -6,6 +6,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Windows.Forms;
@@ -36,11 +37,14 @@ static class Helpers
         Environment.SetEnvironmentVariable("WMI_REPOSITORY", null);
         // No Chromium: the tests play the page's part over the stand-in's HTTP.
         CoreWebView2Environment.Browser = "no-browser-in-tests";
-        // The stand-in's address, set once before anything reads it: Mono does not read a setting again.
+        // The stand-in's address. Mono keeps the settings it read first (the test runner reads
+        // them before the tests), so a new configuration system reads the file again.
         var config = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
         config.AppSettings.Settings.Remove("server");
         config.AppSettings.Settings.Add("server", "http://127.0.0.1:" + FreePort() + "/");
         config.Save();
+        var system = typeof(ConfigurationManager).GetField("configSystem", BindingFlags.Static | BindingFlags.NonPublic);
+        system.SetValue(null, Activator.CreateInstance(system.GetValue(null).GetType(), true));
         AppDomain.CurrentDomain.DomainUnload += delegate { try { Directory.Delete(Data, true); } catch { } };
     }
 

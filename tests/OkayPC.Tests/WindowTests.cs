@@ -68,7 +68,7 @@ public class WindowTests
         Assert.Equal(true, w.Ask(new { cmd = "undo", id = "startup", picks = new[] { "Spotify" } }, "undone")["refused"]);
         Assert.Equal(false, w.Ask(new { cmd = "set", key = "remote", on = false }, "settings", m => m.ContainsKey("saved"))["saved"]);
         Assert.Equal("none", w.Ask(new { cmd = "family-start", email = "ann@example.com", name = "Ann" }, "family")["status"]);
-        Assert.Empty(Directory.GetFiles(w.Server.Folder, "*", SearchOption.AllDirectories).Where(f => f.Contains("outbox")));
+        Assert.False(Directory.Exists(Path.Combine(w.Server.Folder, "outbox")));
     }
 
     [Fact]
