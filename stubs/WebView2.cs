@@ -260,13 +260,14 @@ namespace Microsoft.Web.WebView2.Core
                 bool stopped = (bool)owner.Invoke(new Func<bool>(() => Away(Convert.ToString(d["uri"]), true.Equals(d["newWindow"]))));
                 Reply(c, "application/json", "{\"go\":" + (stopped ? "false" : "true") + "}");
             }
-            else File(c, path);
+            else Page(c, path);
         }
 
-        void File(HttpListenerContext c, string path)
+        // A file of the mapped folder; a page gets the script.
+        void Page(HttpListenerContext c, string path)
         {
             string file = Path.GetFullPath(Path.Combine(folder, Uri.UnescapeDataString(path).TrimStart('/')));
-            if (!file.StartsWith(folder + Path.DirectorySeparatorChar) || !System.IO.File.Exists(file))
+            if (!file.StartsWith(folder + Path.DirectorySeparatorChar) || !File.Exists(file))
             {
                 c.Response.StatusCode = 404;
                 return;
@@ -274,7 +275,7 @@ namespace Microsoft.Web.WebView2.Core
             string ext = Path.GetExtension(file).ToLowerInvariant();
             if (ext == ".html")
             {
-                string html = System.IO.File.ReadAllText(file);
+                string html = File.ReadAllText(file);
                 int count;
                 lock (sent) count = sent.Count;
                 string script = Script.Replace("{next}", count.ToString());
@@ -284,7 +285,7 @@ namespace Microsoft.Web.WebView2.Core
             }
             c.Response.ContentType = ext == ".css" ? "text/css" : ext == ".js" ? "text/javascript" : ext == ".png" ? "image/png"
                 : ext == ".svg" ? "image/svg+xml" : "application/octet-stream";
-            byte[] bytes = System.IO.File.ReadAllBytes(file);
+            byte[] bytes = File.ReadAllBytes(file);
             c.Response.OutputStream.Write(bytes, 0, bytes.Length);
         }
 
