@@ -29,7 +29,7 @@ internal static class Family
     {
         if (email == null || !email.Contains("@")) return new Dictionary<string, object> { { "status", "none" }, { "error", "email" } };
         var who = new Dictionary<string, object> { { "email", email }, { "name", name } };
-        if (!Took(License.Ask("family/start", who))) return new Dictionary<string, object> { { "status", "none" }, { "error", "server" } };
+        if (!License.Ok(License.Ask("family/start", who))) return new Dictionary<string, object> { { "status", "none" }, { "error", "server" } };
         Directory.CreateDirectory(License.Dir());
         File.WriteAllText(File_(), Json.Write(who));
         return Status();
@@ -58,12 +58,8 @@ internal static class Family
     {
         var k = Kept();
         if (k == null) return false;
-        return Took(License.Ask(call, new Dictionary<string, object> {
+        return License.Ok(License.Ask(call, new Dictionary<string, object> {
             { "email", k["email"] }, { "name", k["name"] }, { key1, value1 }, { key2, value2 } }));
     }
 
-    static bool Took(Dictionary<string, object> answer)
-    {
-        return answer != null && true.Equals(answer.ContainsKey("ok") ? answer["ok"] : null);
-    }
 }

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Configuration;
-using System.Globalization;
 using System.IO;
 using System.Net;
 using System.Text;
@@ -46,8 +45,8 @@ internal static class License
         var r = Ask("license/unlock", new Dictionary<string, object> { { "key", key } });
         if (r == null) return new Dictionary<string, object> { { "ok", false }, { "error", "server" } };
         // The server's own answer goes back, its refusal and reason included.
-        if (true.Equals(r.ContainsKey("ok") ? r["ok"] : null))
-            Keep(new Dictionary<string, object> { { "key", key }, { "email", r.ContainsKey("email") ? r["email"] : "" }, { "confirmed", Stamp() } });
+        if (Ok(r))
+            Keep(new Dictionary<string, object> { { "key", key }, { "email", r.ContainsKey("email") ? r["email"] : "" }, { "confirmed", Watch.Stamp(DateTime.Now) } });
         return r;
     }
 
@@ -60,15 +59,14 @@ internal static class License
         var kept = Kept();
         if (!kept.ContainsKey("key")) return false;
         DateTime at;
-        bool due = !DateTime.TryParseExact(Convert.ToString(kept["confirmed"]), "yyyy-MM-ddTHH:mm:ss", CultureInfo.InvariantCulture, DateTimeStyles.None, out at)
-                   || (DateTime.Now - at).TotalDays >= 7;
+        bool due = !Watch.TryStamp(kept["confirmed"], out at) || (DateTime.Now - at).TotalDays >= 7;
         if (!force && !due) return false;
         var r = Ask("license/check", new Dictionary<string, object> { { "key", kept["key"] } });
         // No answer leaves the licence as it was, to be asked again next time.
         if (r == null) return false;
-        if (true.Equals(r.ContainsKey("ok") ? r["ok"] : null))
+        if (Ok(r))
         {
-            kept["confirmed"] = Stamp();
+            kept["confirmed"] = Watch.Stamp(DateTime.Now);
             Keep(kept);
             return false;
         }
@@ -96,7 +94,11 @@ internal static class License
         return d;
     }
 
-    static string Stamp() { return DateTime.Now.ToString("yyyy-MM-ddTHH:mm:ss", CultureInfo.InvariantCulture); }
+    /// <summary>True when the server answered and said ok.</summary>
+    internal static bool Ok(Dictionary<string, object> answer)
+    {
+        return answer != null && true.Equals(answer.ContainsKey("ok") ? answer["ok"] : null);
+    }
 
     /// <summary>
     /// One JSON request to the program's server, the "server" setting: a POST of body, or a GET

@@ -560,12 +560,12 @@ internal static class Watch {
 
   // -- shared --------------------------------------------------------------
 
-  private static string Stamp(DateTime t) { return t.ToString("yyyy-MM-ddTHH:mm:ss", CultureInfo.InvariantCulture); }
+  internal static string Stamp(DateTime t) { return t.ToString("yyyy-MM-ddTHH:mm:ss", CultureInfo.InvariantCulture); }
   /// <summary>
   /// This parse accepts exactly the format Stamp writes. Anything else fails, and callers treat it
   /// as no time.
   /// </summary>
-  private static bool TryStamp(object o, out DateTime t) {
+  internal static bool TryStamp(object o, out DateTime t) {
     return DateTime.TryParseExact(Convert.ToString(o), "yyyy-MM-ddTHH:mm:ss", CultureInfo.InvariantCulture,
         DateTimeStyles.None, out t);
   }

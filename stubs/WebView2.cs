@@ -154,13 +154,18 @@ namespace Microsoft.Web.WebView2.Core
             if (u.Host != host) return;
             if (listener == null) Serve();
             string local = Address + u.PathAndQuery.TrimStart('/');
-            if (browser != null || CoreWebView2Environment.GetAvailableBrowserVersionString(null, null) == null) return;
+            if (browser != null) return;
             Rectangle b = owner.FindForm().Bounds;
             string data = (env.UserDataFolder ?? Path.Combine(Path.GetTempPath(), "webview2")).Replace('\\', Path.DirectorySeparatorChar);
-            browser = Process.Start(new ProcessStartInfo(CoreWebView2Environment.Browser,
-                "--app=\"" + local + "\" --no-sandbox --test-type --user-data-dir=\"" + data + "\" --no-first-run --disable-background-networking"
-                + " --disable-component-update --disable-sync --window-position=" + b.X + "," + b.Y + " --window-size=" + b.Width + "," + b.Height)
-                { UseShellExecute = false });
+            // Without Chromium the folder is still served.
+            try
+            {
+                browser = Process.Start(new ProcessStartInfo(CoreWebView2Environment.Browser,
+                    "--app=\"" + local + "\" --no-sandbox --test-type --user-data-dir=\"" + data + "\" --no-first-run --disable-background-networking"
+                    + " --disable-component-update --disable-sync --window-position=" + b.X + "," + b.Y + " --window-size=" + b.Width + "," + b.Height)
+                    { UseShellExecute = false });
+            }
+            catch { return; }
             browser.EnableRaisingEvents = true;
             // Closing Chromium's window closes the form.
             browser.Exited += delegate { if (!closing) try { owner.BeginInvoke(new Action(() => owner.FindForm().Close())); } catch { } };
