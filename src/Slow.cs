@@ -14,21 +14,24 @@ internal static class Slow
     public static Dictionary<string, object> Look()
     {
         var me = Process.GetCurrentProcess();
-        // Each process with its name and the processor time it had used before the second.
-        var mine = new List<Tuple<Process, string, TimeSpan>>();
+        // Each process with its name and the processor time it used over the second.
+        var mine = new List<Tuple<Process, string, double[]>>();
         foreach (var p in Process.GetProcesses())
         {
             try
             {
                 // Another account's processes and the system's can't be read: they are not the person's apps.
                 if (p.Id == me.Id || p.SessionId != me.SessionId || p.MainModule == null) continue;
-                mine.Add(Tuple.Create(p, p.ProcessName, p.TotalProcessorTime));
+                mine.Add(Tuple.Create(p, p.ProcessName, new double[2]));
             }
             catch { }
         }
+        // The times are read in quick passes just around the clock, so the share is of the same span.
+        Times(mine, 0);
         var clock = Stopwatch.StartNew();
         Thread.Sleep(1000);
         double spent = clock.Elapsed.TotalMilliseconds * Environment.ProcessorCount;
+        Times(mine, 1);
 
         var apps = new List<Dictionary<string, object>>();
         foreach (var g in mine.GroupBy(x => x.Item2))
@@ -40,9 +43,8 @@ internal static class Slow
             {
                 try
                 {
-                    x.Item1.Refresh();
                     bytes += x.Item1.WorkingSet64;
-                    cpu += (x.Item1.TotalProcessorTime - x.Item3).TotalMilliseconds;
+                    cpu += x.Item3[1] - x.Item3[0];
                     if (name == null) name = x.Item1.MainModule.FileVersionInfo.FileDescription;
                 }
                 catch { }
@@ -54,6 +56,19 @@ internal static class Slow
                 { "cpu", Math.Round(100 * cpu / spent) } });
         }
         return new Dictionary<string, object> { { "apps", apps.OrderByDescending(a => (long)a["mb"]).Take(10).ToList() } };
+    }
+
+    static void Times(List<Tuple<Process, string, double[]>> mine, int at)
+    {
+        foreach (var x in mine)
+        {
+            try
+            {
+                x.Item1.Refresh();
+                x.Item3[at] = x.Item1.TotalProcessorTime.TotalMilliseconds;
+            }
+            catch { }
+        }
     }
 
     /// <summary>Closes every process of that app, but never this program.</summary>

@@ -80,8 +80,15 @@ static class Helpers
         Directory.CreateDirectory(dir);
         string copy = Path.Combine(dir, name);
         File.Copy(program, copy);
-        Process.Start("chmod", "+x \"" + copy + "\"").WaitForExit();
-        return Process.Start(new ProcessStartInfo(copy, args) { UseShellExecute = false });
+        // Started by a shell, as a person's apps are: Mono reads no processor time for its own children.
+        string run = Path.Combine(dir, "run");
+        File.WriteAllText(run, "#!/bin/sh\n\"" + copy + "\" \"$@\" &\necho $!\nwait $!\n");
+        Process.Start("chmod", "+x \"" + copy + "\" \"" + run + "\"").WaitForExit();
+        var shell = Process.Start(new ProcessStartInfo(run, args) { UseShellExecute = false, RedirectStandardOutput = true });
+        string pid = shell.StandardOutput.ReadLine();
+        // Opened only once it runs as itself: Mono keeps the name that a process had when first opened.
+        while (File.ReadAllText("/proc/" + pid + "/comm").Trim() != name) Thread.Sleep(10);
+        return Process.GetProcessById(int.Parse(pid));
     }
 
     public static List<Dictionary<string, object>> Dicts(object o)

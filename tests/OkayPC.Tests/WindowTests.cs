@@ -124,7 +124,7 @@ public class WindowTests
     [Fact]
     public void SlowListsTheHeaviestFirstAndClosesOnlyIt()
     {
-        var heavy = Helpers.Named("okayheavy", ResolveLink("/usr/bin/python3"), "-c \"import time; b = b'a' * 300000000; time.sleep(300)\"");
+        var heavy = Helpers.Named("okayheavy", ResolveLink("/usr/bin/python3"), "-c \"import time\nb = b'a' * 300000000\nt = time.time() + 300\nwhile time.time() < t: pass\"");
         var light = Helpers.Named("okaylight", "/bin/sleep", "300");
         try
         {
@@ -132,6 +132,8 @@ public class WindowTests
             var apps = Helpers.Dicts(w.Ask(new { cmd = "slow" }, "slow", m => !m.ContainsKey("closed"))["apps"]);
             int at = apps.FindIndex(a => (string)a["key"] == "okayheavy");
             Assert.True(at >= 0, "the heavy app is listed");
+            // One busy thread is at most one processor's share, measured over the same second.
+            Assert.InRange(Convert.ToDouble(apps[at]["cpu"]), 1, 1.3 * 100 / Environment.ProcessorCount);
             Assert.All(apps.Skip(at + 1), a => Assert.True(Convert.ToInt64(a["mb"]) <= Convert.ToInt64(apps[at]["mb"])));
             Assert.True(apps.FindIndex(a => (string)a["key"] == "okaylight") is int l && (l < 0 || l > at));
             Assert.Equal("okayheavy", w.Ask(new { cmd = "close-app", key = "okayheavy" }, "slow", m => m.ContainsKey("closed"))["closed"]);
