@@ -110,7 +110,7 @@ internal static class Checks
         new[] {"GoogleDriveFS|Google Drive", "Google Drive", "Keeps your files backed up to Google Drive.", "keep"},
         new[] {"iCloud", "iCloud", "Keeps your photos in step with your iPhone.", "keep"},
         new[] {"LogiOptions|Logitech|LogiBolt", "Logitech settings", "Settings for your Logitech mouse or keyboard.", "keep"},
-        new[] {"Avast|AVG|Norton|McAfee|Bitdefender|ESET|egui|Kaspersky|avp\\.exe|Malwarebytes|mbam|Sophos|TotalAV|Webroot", "Virus protection", "Your virus protection. Keep it.", "keep"},
+        new[] {@"Avast|\bAVG|Norton|McAfee|Bitdefender|\bESET|\begui|Kaspersky|\bavp\.exe|Malwarebytes|\bmbam|Sophos|TotalAV|Webroot", "Virus protection", "Your virus protection. Keep it.", "keep"},
         new[] {"Bluetooth|BTTray", "Bluetooth", "Connects your Bluetooth headphones and devices.", "keep"},
         new[] {"Spotify", "Spotify", "Music app. Opens itself every time.", "off"},
         new[] {@"\bSteam", "Steam", "Game store. Opens itself every time.", "off"},
