@@ -12,8 +12,8 @@ internal static class Family
 
     static Dictionary<string, object> Kept()
     {
-        try { return File.Exists(File_()) ? Json.Read(File.ReadAllText(File_())) as Dictionary<string, object> : null; }
-        catch { return null; }
+        var d = Watch.ReadJson(File_());
+        return d.Count > 0 ? d : null;
     }
 
     public static bool Started() { return Kept() != null; }
@@ -30,8 +30,7 @@ internal static class Family
         if (email == null || !email.Contains("@")) return new Dictionary<string, object> { { "status", "none" }, { "error", "email" } };
         var who = new Dictionary<string, object> { { "email", email }, { "name", name } };
         if (!License.Ok(License.Ask("family/start", who))) return new Dictionary<string, object> { { "status", "none" }, { "error", "server" } };
-        Directory.CreateDirectory(License.Dir());
-        File.WriteAllText(File_(), Json.Write(who));
+        Watch.WriteJson(File_(), who);
         return Status();
     }
 

@@ -20,22 +20,9 @@ internal static class License
     static string File_() { return Path.Combine(Dir(), "license.json"); }
 
     /// <summary>The kept licence (key, email, confirmed), or, once it was lost, only why.</summary>
-    static Dictionary<string, object> Kept()
-    {
-        try
-        {
-            var d = File.Exists(File_()) ? Json.Read(File.ReadAllText(File_())) as Dictionary<string, object> : null;
-            if (d != null) return d;
-        }
-        catch { }
-        return new Dictionary<string, object>();
-    }
+    static Dictionary<string, object> Kept() { return Watch.ReadJson(File_()); }
 
-    static void Keep(Dictionary<string, object> d)
-    {
-        Directory.CreateDirectory(Dir());
-        File.WriteAllText(File_(), Json.Write(d));
-    }
+    static void Keep(Dictionary<string, object> d) { Watch.WriteJson(File_(), d); }
 
     public static bool Paid { get { return Kept().ContainsKey("key"); } }
 

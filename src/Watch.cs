@@ -569,14 +569,14 @@ internal static class Watch {
     return DateTime.TryParseExact(Convert.ToString(o), "yyyy-MM-ddTHH:mm:ss", CultureInfo.InvariantCulture,
         DateTimeStyles.None, out t);
   }
-  private static Dictionary<string, object> ReadJson(string f) {
+  internal static Dictionary<string, object> ReadJson(string f) {
     // A file that is missing, unreadable or not a JSON object reads as an empty state. The run
     // then starts over with first-time behaviour.
     try { if (File.Exists(f)) { var d = Json.Read(File.ReadAllText(f)) as Dictionary<string, object>; if (d != null) return d; } }
     catch { }
     return new Dictionary<string, object>();
   }
-  private static void WriteJson(string f, object o) {
+  internal static void WriteJson(string f, object o) {
     Directory.CreateDirectory(Path.GetDirectoryName(f));
     File.WriteAllText(f, Json.Write(o));
   }
