@@ -221,7 +221,7 @@ static class Fixes {
           return;
         }
         Dictionary<string, object> undo = LoadUndo();
-        using (RegistryKey key = Registry.CurrentUser.CreateSubKey("Software\\Microsoft\\Windows\\CurrentVersion\\StorageSense\\Parameters\\StoragePolicy")) {
+        using (RegistryKey key = Registry.CurrentUser.CreateSubKey(Checks.StoragePolicy)) {
           // The old value is stored as read, null when it did not exist, so undo can delete it
           // rather than write 0.
           undo["sense"] = key.GetValue("01");
@@ -281,7 +281,7 @@ static class Fixes {
         return;
       }
       object prev = undo["sense"];
-      using (RegistryKey key = Registry.CurrentUser.CreateSubKey("Software\\Microsoft\\Windows\\CurrentVersion\\StorageSense\\Parameters\\StoragePolicy")) {
+      using (RegistryKey key = Registry.CurrentUser.CreateSubKey(Checks.StoragePolicy)) {
         if (prev == null) {
           key.DeleteValue("01", false);
         } else {
@@ -845,7 +845,7 @@ static class Fixes {
 
         case "signin":
           try {
-            using (RegistryKey key = Registry.LocalMachine.OpenSubKey("SOFTWARE\\Microsoft\\Windows NT\\CurrentVersion\\Winlogon", true)) {
+            using (RegistryKey key = Registry.LocalMachine.OpenSubKey(Checks.Winlogon, true)) {
               if (key == null) return 1;
               // "off" and "on" are never sent together; if both were, "on" would win because it is
               // written last.
@@ -993,7 +993,7 @@ static class Fixes {
             return state is int ? BitConverter.GetBytes((int)state) : null;
           }
         }
-        using (RegistryKey key = Root.OpenSubKey("SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Explorer\\StartupApproved\\" + Sub)) {
+        using (RegistryKey key = Root.OpenSubKey(Checks.ApprovedRoot + Sub)) {
           return key == null ? null : key.GetValue(Name) as byte[];
         }
       }
@@ -1009,7 +1009,7 @@ static class Fixes {
           }
           return;
         }
-        using (RegistryKey key = Root.CreateSubKey("SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Explorer\\StartupApproved\\" + Sub)) {
+        using (RegistryKey key = Root.CreateSubKey(Checks.ApprovedRoot + Sub)) {
           if (value == null) {
             // A null value means no StartupApproved entry existed before, so undo removes it
             // rather than writing an empty one.
