@@ -198,16 +198,16 @@ static class Fixes {
     private static void Space(List<string> picks, List<Dictionary<string, object>> results) {
       if (picks.Contains("temp")) {
         long freed = ClearTemp();
-        results.Add(Item("temp", true, null, freed > 0L ? "Removed: " + Checks.Gb(freed / 1e9) : "Nothing left to remove"));
+        results.Add(Item("temp", true, null, freed > 0 ? "Removed: " + Checks.Gb(freed / 1e9) : "Nothing left to remove"));
       }
       if (picks.Contains("bin")) {
         long before = Checks.RecycleBinBytes();
         // No confirmation, no progress window, no sound.
-        SHEmptyRecycleBin(Owner, null, 7u);
+        SHEmptyRecycleBin(Owner, null, 7);
         long left = Checks.RecycleBinBytes();
         // Emptying counts as done when the bin is empty or has shrunk, since files in use can stay
         // behind.
-        bool ok = left == 0L || left < before;
+        bool ok = left == 0 || left < before;
         results.Add(Item("bin", ok, ok ? null : "failed", "Emptied: " + Checks.Gb((before - left) / 1e9)));
       }
       if (picks.Contains("sense")) {
@@ -237,8 +237,8 @@ static class Fixes {
     // deepest first. Returns the bytes removed.
     private static long ClearTemp() {
       string temp = Checks.TempDir();
-      if (temp == null) return 0L;
-      long freed = 0L;
+      if (temp == null) return 0;
+      long freed = 0;
       foreach (string path in Checks.SafeFiles(temp)) {
         try {
           var file = new FileInfo(path);
@@ -258,7 +258,7 @@ static class Fixes {
         }
       }
 
-      DateTime cutoff = DateTime.Now.AddDays(-7d);
+      DateTime cutoff = DateTime.Now.AddDays(-7);
       // Longest paths first, so a child folder is removed before its parent is checked, and a
       // parent emptied this way can go in the same pass.
       foreach (string dir in Checks.SafeDirs(temp, false).OrderByDescending(x => x.Length).ToList()) {
@@ -519,7 +519,7 @@ static class Fixes {
         foreach (ManagementObject printer in new ManagementObjectSearcher("root\\cimv2", "SELECT DeviceID, Name FROM Win32_Printer").Get()) {
           if (Convert.ToString(printer["Name"]) == name) {
             // SetDefaultPrinter returns 0 on success.
-            return Convert.ToUInt32(printer.InvokeMethod("SetDefaultPrinter", null)) == 0u;
+            return Convert.ToUInt32(printer.InvokeMethod("SetDefaultPrinter", null)) == 0;
           }
         }
       } catch {
@@ -538,7 +538,7 @@ static class Fixes {
           try {
             // Bit 1 of PrinterState is the paused state; Resume is called only then, and a nonzero
             // return counts as a failure.
-            if ((Convert.ToInt64(printer["PrinterState"]) & 1L) != 0L && Convert.ToUInt32(printer.InvokeMethod("Resume", null)) != 0u) {
+            if ((Convert.ToInt64(printer["PrinterState"]) & 1) != 0 && Convert.ToUInt32(printer.InvokeMethod("Resume", null)) != 0) {
               failures++;
             }
           } catch {
@@ -822,7 +822,7 @@ static class Fixes {
             using (var spooler = new ServiceController("Spooler")) {
               if (spooler.Status != ServiceControllerStatus.Stopped) {
                 spooler.Stop();
-                spooler.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(30d));
+                spooler.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(30));
               }
               // The folder is emptied only when its path really ends in System32\spool\PRINTERS,
               // so a different system directory can never lead to deleting elsewhere.
@@ -833,7 +833,7 @@ static class Fixes {
                 }
               }
               spooler.Start();
-              spooler.WaitForStatus(ServiceControllerStatus.Running, TimeSpan.FromSeconds(30d));
+              spooler.WaitForStatus(ServiceControllerStatus.Running, TimeSpan.FromSeconds(30));
             }
           } catch {
             failures++;
