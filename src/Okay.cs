@@ -29,7 +29,7 @@ internal static class Program
     {
         string mode = args.Length > 0 ? args[0].ToLowerInvariant() : "";
         if (mode == "/uninstall") return Install.Uninstall(args);
-        if (mode == "/admin") { string[] rest = Enumerable.ToArray(Enumerable.Skip(args, 1)); return Fixes.Admin(rest); }
+        if (mode == "/admin") return Fixes.Admin(args.Skip(1).ToArray());
         if (mode == "/watch") return Watch.Daily(null);
         return App(args);
     }
@@ -69,12 +69,12 @@ internal static class Program
             return 3;
         }
 
-        Mutex victory = null;
+        Mutex mutex = null;
         // Screenshot runs skip the single-instance mutex so they can run beside an open window.
         if (shot == null)
         {
             bool created;
-            victory = new Mutex(true, @"Local\OkayPC.Window", out created);
+            mutex = new Mutex(true, @"Local\OkayPC.Window", out created);
             // Another window already owns the mutex; it is brought forward with the deep link and
             // this process exits with 0.
             if (!created) { Native.ShowOther(deep); return 0; }
@@ -85,7 +85,7 @@ internal static class Program
         Application.Run(new MainForm(uiDir, trusted, shot, deep));
         // The mutex must stay reachable until the window closes; otherwise it could be collected
         // early and a second instance would no longer find it.
-        GC.KeepAlive(victory);
+        GC.KeepAlive(mutex);
         return 0;
     }
     public static string AppDir() { return Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location); }
@@ -105,7 +105,7 @@ internal static class Program
             List<Dictionary<string, object>> done = new List<Dictionary<string, object>>();
 
             Stopwatch watch = Stopwatch.StartNew();
-            Checks.RunAll(new CheckProgress(delegate(int i, int n, Dictionary<string, object> c) { done.Add(c); }));
+            Checks.RunAll((i, n, c) => done.Add(c));
             doc["checks"] = done;
             doc["seconds"] = Math.Round(watch.Elapsed.TotalSeconds, 1);
             File.WriteAllText(path, Json.Write(doc));
