@@ -402,7 +402,7 @@ internal static class Checks
         long ft;
         // A hex file time is only tried once the exact date formats fail; FromFileTime throws for
         // an out-of-range value, which falls through to the loose parse.
-        if (long.TryParse(s, System.Globalization.NumberStyles.HexNumber, null, out ft))
+        if (long.TryParse(s, NumberStyles.HexNumber, null, out ft))
         {
             try { return DateTime.FromFileTime(ft); } catch { }
         }
@@ -463,7 +463,7 @@ internal static class Checks
         {
             string pn = p.ProcessName;
             foreach (var app in RemoteApps)
-                if (System.Text.RegularExpressions.Regex.IsMatch(pn, app[1].Replace(" ", ""), RegexOptions.IgnoreCase)
+                if (Regex.IsMatch(pn, app[1].Replace(" ", ""), RegexOptions.IgnoreCase)
                     && !r.Any(e => e.App == app[0]))
                 {
                     string exe = null;
