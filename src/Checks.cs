@@ -1196,20 +1196,20 @@ internal static class Checks
 
     internal static Dictionary<string, object> SignIn()
     {
-        string autoValue = AutoSignIn() ? "1" : "0";
+        bool auto = AutoSignIn();
         bool saved = SavedSignInPassword();
         Dictionary<string, object> r;
         // Signing in by itself matters on a laptop that leaves the house, less on a desktop.
-        if (autoValue != "1") r = Result("signin", "Sign-in", "ok", "Asks for your password or PIN");
+        if (!auto) r = Result("signin", "Sign-in", "ok", "Asks for your password or PIN");
         else
             r = HasBattery()
                 ? Result("signin", "Sign-in", "look", "Your PC signs in by itself")
                 : Result("signin", "Sign-in", "ok", "Signs in by itself, fine for a PC that stays home");
-        r["auto"] = (autoValue == "1");
+        r["auto"] = auto;
         // Read only for the report; it does not change the state above.
         r["hiddenSwitch"] = Convert.ToString(RegValue(Registry.LocalMachine, @"SOFTWARE\Microsoft\Windows NT\CurrentVersion\PasswordLess\Device", "DevicePasswordLessBuildVersion")) == "2";
         // A saved password is reported only while automatic sign-in is on.
-        r["savedPassword"] = (autoValue == "1") && saved;
+        r["savedPassword"] = auto && saved;
         return r;
     }
 
