@@ -297,18 +297,18 @@ internal static class Watch {
           string id = Convert.ToString(m["id"]);
           // Only remote alerts pass along the names of the added apps. Every other alert sends
           // null.
-          var kv = id == "remote" && m.ContainsKey("add") ? (List<string>)m["add"] : null;
+          var added = id == "remote" && m.ContainsKey("add") ? (List<string>)m["add"] : null;
           // Remembered only when the mail goes, so the next run compares against what
           // was sent.
-          if (Family.SendAlert(id, kv)) { Remember(m, st, "mail."); R["familyAlert." + id] = true; }
+          if (Family.SendAlert(id, added)) { Remember(m, st, "mail."); R["familyAlert." + id] = true; }
         }
       }
       // One toast a day: the first new alert, or else a pending monthly note. The day's
       // toast is not spent unless one is really shown.
       var n = alerts.FirstOrDefault();
-      var stale = st.ContainsKey("monthlyNote") ? st["monthlyNote"] as Dictionary<string, object> : null;
-      if (stale != null && StaleNote(stale, now)) { st.Remove("monthlyNote"); stale = null; }
-      if (n == null && stale != null) n = stale;
+      var note = st.ContainsKey("monthlyNote") ? st["monthlyNote"] as Dictionary<string, object> : null;
+      if (note != null && StaleNote(note, now)) { st.Remove("monthlyNote"); note = null; }
+      if (n == null && note != null) n = note;
       // lastToast holds a yyyy-MM-dd day. A stored value that is missing or not a string simply
       // fails to match, so a toast is allowed.
       bool shownToday = Convert.ToString(st.ContainsKey("lastToast") ? st["lastToast"] : "") == today;
@@ -316,7 +316,7 @@ internal static class Watch {
         st["lastToast"] = today; R["shown"] = n["title"];
         // A monthly note is shown once and then removed. An alert is remembered instead, so its
         // comparison stops reporting the same news.
-        if (n == stale) st.Remove("monthlyNote"); else Remember(n, st, "known.");
+        if (n == note) st.Remove("monthlyNote"); else Remember(n, st, "known.");
       } else if (n != null) {
         // The alert stays unremembered, so it is offered again on the next run.
         R["waiting"] = n["title"]; if (ShowFailed != null) R["why"] = ShowFailed;
@@ -361,7 +361,7 @@ internal static class Watch {
     // A pass with no stored states is not reused either.
     if (st == null || st.Count == 0) return null;
     day = at.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
-    return st.Select(kv => (Dictionary<string, object>)new Dictionary<string, object> { { "id", kv.Key }, { "state", kv.Value } }).ToList();
+    return st.Select(kv => new Dictionary<string, object> { { "id", kv.Key }, { "state", kv.Value } }).ToList();
   }
 
   private static List<Dictionary<string, object>> Dicts(object o) {
@@ -384,10 +384,10 @@ internal static class Watch {
   // saved since.
   private static bool StaleNote(Dictionary<string, object> note, DateTime now) {
     DateTime t;
-    if (!TryStamp(note["at"], out var note_at) || (now - note_at).TotalDays > 7) return true;
+    if (!TryStamp(note["at"], out var noteAt) || (now - noteAt).TotalDays > 7) return true;
     foreach (var item in History.Read())
       if (item is Dictionary<string, object> e && e.ContainsKey("at")
-          && TryStamp(e["at"], out t) && t > note_at.AddMinutes(2)) return true;
+          && TryStamp(e["at"], out t) && t > noteAt.AddMinutes(2)) return true;
     return false;
   }
 
@@ -433,14 +433,14 @@ internal static class Watch {
       var a = Alert(id, added);  a["add"] = added;
       return a;
     }
-    var s2 = now == "soon";
+    var soon = now == "soon";
     // The stored value for these checks is a bool. Remember sets it to true once the alert has
-    // gone out. Line 389 sets it back to false when the check is no longer "soon", so a later turn
-    // for the worse alerts again.
+    // gone out. It is set back to false below when the check is no longer "soon", so a later
+    // turn for the worse alerts again.
     bool silenced = !first && Convert.ToBoolean(st[key]);
     // A check seen for the first time that is already "soon" gets no alert. Its flag is only
     // recorded.
-    if (!s2 || first || !on || silenced) { st[key] = s2; return null; }
+    if (!soon || first || !on || silenced) { st[key] = soon; return null; }
     return Alert(id, null);
   }
   private static void Remember(Dictionary<string, object> alert, Dictionary<string, object> st, string prefix) {
