@@ -196,7 +196,7 @@ internal class MainForm : Form {
                 // download and start the installer
                 Task.Run(() => Updates.Run()).ContinueWith(t => {
                     var r = t.Status == TaskStatus.RanToCompletion
-                        ? (Dictionary<string, object>)t.Result
+                        ? t.Result
                         : new Dictionary<string, object>();
                     // Every reply carries either ok or error. A faulted download becomes error
                     // "failed".
@@ -375,7 +375,7 @@ internal class MainForm : Form {
         fixing = true;
         Task.Run(() => cmd == "fix" ? Fixes.Run(id, picks) : Fixes.Undo(id, picks))
             .ContinueWith(t => {
-                var r = t.Status == TaskStatus.RanToCompletion ? (Dictionary<string, object>)t.Result : null;
+                var r = t.Status == TaskStatus.RanToCompletion ? t.Result : null;
                 // The fallback has the same shape as a real result, with an empty item list, so
                 // the screen can render it.
                 if (r == null) r = new Dictionary<string, object> { { "type", cmd == "fix" ? "fixed" : "undone" }, { "id", id }, { "items", new object[0] }, { "error", true } };
