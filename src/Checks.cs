@@ -1147,12 +1147,12 @@ internal static class Checks
         foreach (var profile in FirewallProfiles)
         {
             object pol = RegValue(Registry.LocalMachine, @"SOFTWARE\Policies\Microsoft\WindowsFirewall\" + profile[1], "EnableFirewall");
-            object sgn = RegValue(Registry.LocalMachine, FirewallKey + profile[0], "EnableFirewall");
+            object local = RegValue(Registry.LocalMachine, FirewallKey + profile[0], "EnableFirewall");
             // The local registry value existing is what shows that the firewall settings could be
             // read at all.
-            if (sgn != null) seen = true;
+            if (local != null) seen = true;
             // A policy setting wins over the local one.
-            bool on = pol is int ? ((int)pol == 1) : (!(sgn is int) || (int)sgn == 1);
+            bool on = pol is int ? ((int)pol == 1) : (!(local is int) || (int)local == 1);
             if (pol is int && (int)pol == 0) policy = true;
             if (!on) off.Add(profile[2]);
         }
