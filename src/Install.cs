@@ -19,7 +19,7 @@ internal static class Install
     {
         try { RemoveWatchTask(Watch.TaskName()); } catch { }
         try { Registry.CurrentUser.DeleteSubKeyTree(@"Software\Classes\AppUserModelId\" + Watch.AppId, false); } catch { }
-        try { Registry.CurrentUser.DeleteSubKeyTree(@"Software\Classes\okaypc", false); } catch { }
+        try { Registry.CurrentUser.DeleteSubKeyTree(@"Software\Classes\" + Watch.Scheme, false); } catch { }
         return 0;
     }
 

@@ -60,7 +60,7 @@ internal static class Native
         {
             IntPtr window = FindWindow(null, "SolraRa");
             if (window == IntPtr.Zero) return;
-            string text = "okaypc:" + screen;
+            string text = Watch.Scheme + ":" + screen;
             IntPtr p = Marshal.StringToHGlobalUni(text);
             try
             {

@@ -25,7 +25,7 @@ using Windows.UI.Notifications;
 // since the last run is news.
 internal static class Watch {
   public const string AppId = "OkayPC";
-  private const string Scheme = "okaypc";
+  internal const string Scheme = "okaypc";
   private const string TaskVersion = "(task version 2)";
 
   public static readonly string[] Keys = { "monthly", "okToo", "security", "remote", "popups", "drive", "space" };
